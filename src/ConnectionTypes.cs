@@ -20,3 +20,22 @@ public static class ConnectionTypes
         _ => "Unknown"
     };
 }
+
+/// <summary>
+/// A user's line speed, sent on the wire as a u16: Cable is 7. Unknown is 0, what a join without a
+/// speed sends.
+/// </summary>
+public enum ConnectionType : ushort
+{
+    Unknown,
+    DialUp14K,
+    DialUp28K,
+    DialUp33K,
+    DialUp56K,
+    Isdn64K,
+    Isdn128K,
+    Cable,
+    Dsl,
+    T1,
+    T3,
+}

@@ -11,3 +11,11 @@ public sealed record Participant(string Name, uint PrimaryAddress, ushort Primar
 }
 
 public sealed record RoomMessage(ushort Type, string Text = "", Participant? User = null, Participant? PreviousUser = null, string? Speaker = null, bool? Typing = null);
+
+/// <summary>A room user's rank, sent as one byte: Host is 2.</summary>
+public enum RoomRank : byte
+{
+    Guest,
+    Operator,
+    Host,
+}

@@ -85,3 +85,7 @@ public static class SharedLibrary
         return true;
     }
 }
+
+public sealed record SharedFile(string Path, long Length);
+
+public sealed record SharedLibrarySnapshot(IReadOnlyList<SharedFile> Files, int InaccessibleItems);

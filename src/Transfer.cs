@@ -66,6 +66,15 @@ internal sealed class TransferRateLimit
 }
 
 /// <summary>
+/// A chat stream cipher: each call continues the stream where the last one ended, in place.
+/// </summary>
+public interface IChatCipher
+{
+    void Encrypt(byte[] data);
+    void Decrypt(byte[] data);
+}
+
+/// <summary>
 /// Send and receive each keep four bytes of state that advance per byte. Encrypt and Decrypt must
 /// therefore see every byte once, in stream order.
 /// </summary>

@@ -17,7 +17,7 @@ public static class WpnChannelBrowser
         // The 25-second cap covers the whole fetch: DNS, connect, login and listing.
         deadline.CancelAfter(TimeSpan.FromSeconds(25));
         var directory = await WpnSession.ConnectAsync(
-            host, port, "MX4URelay", default, _ => { }, cancellationToken: deadline.Token);
+            host, port, "MX4URelay", default, _ => { }, token: deadline.Token);
         return await ReadDirectoryAsync(directory, deadline.Token, progress);
     }
 

@@ -173,3 +173,6 @@ internal sealed class WpnPublicRelay : IDisposable {
         IPAddress Requester,
         TaskCompletionSource<TcpClient> Connection);
 }
+
+/// <summary>Offers the relay's endpoint to a peer; false when the offer could not be made.</summary>
+internal delegate Task<bool> WpnRelayOffer(IPEndPoint endpoint, CancellationToken token);

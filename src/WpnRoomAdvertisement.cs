@@ -97,3 +97,28 @@ internal static class WpnRoomAdvertisement {
         return true;
     }
 }
+
+/// <summary>
+/// Remembers the channel-list requests answered in the last minute by origin and request id, so a
+/// repeated request is answered once: TryBegin of (1.2.3.4, id 7) at 0 is true, again at 59999
+/// false, and at 60000 true. It holds at most 256 requests, forgetting the oldest first.
+/// </summary>
+internal sealed class WpnPrimaryListingHistory
+{
+    private const long Window = 60_000;
+    private const int Capacity = 256;
+    private readonly Dictionary<(IPAddress Origin, uint RequestId), long> answered = [];
+
+    internal bool TryBegin(WpnPrimaryRequest request, long now)
+    {
+        lock (answered)
+        {
+            foreach (var expired in answered.Where(entry => entry.Value <= now - Window).ToArray())
+                answered.Remove(expired.Key);
+            if (answered.ContainsKey((request.Origin, request.RequestId))) return false;
+            if (answered.Count >= Capacity) answered.Remove(answered.MinBy(entry => entry.Value).Key);
+            answered[(request.Origin, request.RequestId)] = now;
+            return true;
+        }
+    }
+}

@@ -122,6 +122,7 @@ public sealed partial class WpnSession : IDisposable
                         ? received(stream, address, name, path, size) : Task.CompletedTask;
             }
             session.diagnosticLog = diagnostic;
+            session.LookupSpeed = (ushort)speed;
             return session;
         }
         catch { uploader?.Dispose(); throw; }
@@ -361,6 +362,13 @@ public sealed partial class WpnSession : IDisposable
         }
     }
 
+    /// <summary>Sends a keep-alive on each tick of the timer until the token is cancelled.</summary>
+    private async Task KeepAliveAsync(PeriodicTimer timer, CancellationToken token)
+    {
+        while (await timer.WaitForNextTickAsync(token).ConfigureAwait(false))
+            await SendAsync(ChatPacket.KeepAlive(), token).ConfigureAwait(false);
+    }
+
     public async Task SearchAsync(uint id, string query, WpnSearchMode mode)
     {
         await SendAsync(WpnSearch.Request(id, query, mode), lifetime.Token).ConfigureAwait(false);
@@ -476,6 +484,7 @@ public sealed partial class WpnSession : IDisposable
         // Confirmation arrives through ListenAsync, which must be running. Without a reply, this
         // times out after 12 seconds.
         await request.Confirmed.Task.WaitAsync(TimeSpan.FromSeconds(12), lifetime.Token).ConfigureAwait(false);
+        LookupSpeed = (ushort)speed;
     }
 
     internal static byte[] BuildRenameRequest(
@@ -569,8 +578,8 @@ public sealed partial class WpnSession : IDisposable
     internal static bool ReadLookupRecipient(ref ReadOnlySpan<byte> fields, out WpnRecipient? recipient)
     {
         recipient = null;
-        return ReadString(ref fields, out string handle) &&
-            ReadString(ref fields, out string name) && WpnRecipient.TryParse(name, handle, out recipient);
+        return WpnDownload.ReadString(ref fields, out string handle) &&
+            WpnDownload.ReadString(ref fields, out string name) && WpnRecipient.TryParse(name, handle, out recipient);
     }
 
     // Decode one Whois or Browse reply.
@@ -587,13 +596,13 @@ public sealed partial class WpnSession : IDisposable
                 TimeSpan online = TimeSpan.FromSeconds(BinaryPrimitives.ReadUInt32LittleEndian(fields[2..]));
                 uint files = BinaryPrimitives.ReadUInt16LittleEndian(fields[6..]);
                 fields = fields[12..];
-                if (!ReadString(ref fields, out string profile)) return null;
+                if (!WpnDownload.ReadString(ref fields, out string profile)) return null;
                 return new WpnLookup(recipient, type, $"Connection: {speed}{Environment.NewLine}" +
                     $"Online: {online:g}{Environment.NewLine}Shared files: {files}{Environment.NewLine}{profile}", 0, null);
             case 7100:
                 // A non-empty path is followed by 24 bytes: 20 bytes shown as 40 hex characters,
                 // then the size at offset 20.
-                if (!ReadString(ref fields, out string path) || path.Length == 0 ||
+                if (!WpnDownload.ReadString(ref fields, out string path) || path.Length == 0 ||
                     fields.Length < 24) return null;
                 return new WpnLookup(recipient, type, path, BinaryPrimitives.ReadUInt32LittleEndian(fields[20..]),
                     Convert.ToHexString(fields[..20]));
@@ -624,9 +633,9 @@ public sealed partial class WpnSession : IDisposable
         // Twelve bytes of message id plus the three string terminators.
         if (bytes.Length < 15) return null;
         var fields = bytes[12..];
-        if (!ReadString(ref fields, out var handle) ||
-            !ReadString(ref fields, out var sender) ||
-            !ReadString(ref fields, out var text) ||
+        if (!WpnDownload.ReadString(ref fields, out var handle) ||
+            !WpnDownload.ReadString(ref fields, out var sender) ||
+            !WpnDownload.ReadString(ref fields, out var text) ||
             !WpnRecipient.TryParse(sender, handle, out var recipient)) return null;
         // The first 12 bytes are kept so the acknowledgement can echo them.
         return new(recipient, text, bytes[..12].ToArray(), handle);
@@ -641,19 +650,9 @@ public sealed partial class WpnSession : IDisposable
 
     private static (WpnRecipient Recipient, string Status)? DecodeDelivery(ReadOnlySpan<byte> fields)
     {
-        if (!ReadString(ref fields, out var handle) || !ReadString(ref fields, out var name) ||
+        if (!WpnDownload.ReadString(ref fields, out var handle) || !WpnDownload.ReadString(ref fields, out var name) ||
             !WpnRecipient.TryParse(name, handle, out var recipient)) return null;
-        return ReadString(ref fields, out var status) ? (recipient, status) : null;
-    }
-
-    private static bool ReadString(ref ReadOnlySpan<byte> fields, out string value)
-    {
-        // Without a terminator the span is left unchanged and the value is empty.
-        int zero = fields.IndexOf((byte)0);
-        value = zero < 0 ? "" : Encoding.Latin1.GetString(fields[..zero]);
-        if (zero < 0) return false;
-        fields = fields[(zero + 1)..];
-        return true;
+        return WpnDownload.ReadString(ref fields, out var status) ? (recipient, status) : null;
     }
 
     public static async Task<bool> TryFinishSavedDownloadAsync(

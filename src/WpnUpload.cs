@@ -133,7 +133,13 @@ internal sealed class WpnUpload : IDisposable
     private async Task ListenAsync()
     {
         while (!lifetime.IsCancellationRequested)
-            _ = HandleConnectionAsync(await listener.AcceptTcpClientAsync(lifetime.Token));
+        {
+            TcpClient client = await listener.AcceptTcpClientAsync(lifetime.Token);
+            // HandleConnectionAsync releases the slot taken here; Wait(0) never blocks, so with
+            // every slot taken the connection is closed at once.
+            if (connections.Wait(0)) _ = HandleConnectionAsync(client);
+            else client.Dispose();
+        }
     }
 
     private async Task HandleConnectionAsync(TcpClient client)
@@ -498,3 +504,9 @@ internal sealed class WpnUpload : IDisposable
         listener?.Stop();
     }
 }
+
+/// <summary>
+/// One report on an upload. BytesSent never exceeds Size, and Cancel is set only while IsActive.
+/// </summary>
+public sealed record WpnUploadStatus(Guid Id, string FileName, string PeerName, uint Size, ulong BytesSent,
+    string Message, bool IsActive, bool IsComplete, Action? Cancel, WpnRecipient Peer);
