@@ -31,13 +31,21 @@ public sealed class DownloadTests : IDisposable
         return (data, entry, Lookup(entry.WirePath, entry.Size) with { Hash = entry.Hash + Convert.ToHexString(size) });
     }
 
+    /// <summary>A listening uploader sharing entry; final completes with its last status report.</summary>
+    private static WpnUpload Uploader(WpnShareEntry entry, out Task<WpnUploadStatus> final)
+    {
+        var last = new TaskCompletionSource<WpnUploadStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var uploader = new WpnUpload(0, null, status => { if (!status.IsActive) last.TrySetResult(status); });
+        uploader.SetFiles([entry]);
+        final = last.Task;
+        return uploader;
+    }
+
     [Fact]
     public async Task DownloadAsync_FetchesFromTheUploaderThePrimaryOffers()
     {
         var (data, entry, file) = Source(300_000);
-        var final = new TaskCompletionSource<WpnUploadStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
-        using var uploader = new WpnUpload(0, null, status => { if (!status.IsActive) final.TrySetResult(status); });
-        uploader.SetFiles([entry]);
+        using var uploader = Uploader(entry, out var final);
         await using var primary = await FakePrimary.StartAsync();
         string login = primary.Session.Identity.Name, destination = Path.Combine(dir, "got.bin");
         Task download = primary.Session.DownloadAsync(file, destination, maxRetries: 0);
@@ -54,16 +62,14 @@ public sealed class DownloadTests : IDisposable
 
         await download.WaitAsync(Limit);
         Assert.Equal(data, File.ReadAllBytes(destination));
-        Assert.Equal("Upload complete", (await final.Task.WaitAsync(Limit)).Message);
+        Assert.Equal("Upload complete", (await final.WaitAsync(Limit)).Message);
     }
 
     [Fact]
     public async Task ReceiveAsync_ResumesByAskingOnlyTheMissingRange()
     {
         var (data, entry, file) = Source(200_000);
-        var final = new TaskCompletionSource<WpnUploadStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
-        using var uploader = new WpnUpload(0, null, status => { if (!status.IsActive) final.TrySetResult(status); });
-        uploader.SetFiles([entry]);
+        using var uploader = Uploader(entry, out var final);
         Assert.NotNull(uploader.Confirm(Request("bob", entry.WirePath)));
         string destination = Path.Combine(dir, "got.bin");
         File.WriteAllBytes(WpnDownload.PartialPath(file, destination)!, data[..120_000]);
@@ -76,7 +82,7 @@ public sealed class DownloadTests : IDisposable
         Assert.False(File.Exists(WpnDownload.PartialPath(file, destination)));
         Assert.True(reports[0] > 120_000);
         Assert.Equal(200_000u, reports[^1]);
-        var status = await final.Task.WaitAsync(Limit);
+        var status = await final.WaitAsync(Limit);
         Assert.True(status.IsComplete);
         Assert.Equal(80_000ul, status.BytesSent);
     }
@@ -224,8 +230,7 @@ public sealed class DownloadTests : IDisposable
     public async Task UploadListener_ClosesConnectionsBeyondItsCap()
     {
         var (_, entry, _) = Source(1000);
-        using var uploader = new WpnUpload(0, null);
-        uploader.SetFiles([entry]);
+        using var uploader = Uploader(entry, out _);
         Assert.NotNull(uploader.Confirm(Request("bob", entry.WirePath)));
         var clients = new List<TcpClient>();
         try
