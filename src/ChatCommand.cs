@@ -3,6 +3,8 @@ namespace WinMX.Core;
 /// <summary>Frame types between a session and its primary, for ChatPacket.Frame.</summary>
 internal static class ChatCommand
 {
+    /// <summary>The primary's answer to a login or a rename: the u16 serial, 42 as 2A 00.</summary>
+    internal const ushort SerialAssignment = 1120;
     internal const ushort UserLookup = 5001;
     internal const ushort WhoisReply = 5002;
     internal const ushort UserLookupNotFound = 5003;

@@ -119,10 +119,13 @@ public sealed partial class HostedRoom : IDisposable
     public int Port { get; }
     public string Name => name;
     internal string ListingName => Name;
-    /// <summary>The server-list topic is a fixed ASCII code-point field.</summary>
+    /// <summary>
+    /// The server-list topic is a fixed ASCII code-point field of at most 230 characters, all that
+    /// WpnPrimaryUdp.CreateRoomReply takes, so the topic is cut to its first 223 after "[WM4U] ".
+    /// </summary>
     internal string ListingTopic =>
         "[WM4U] " + new string(ChatColours.PlainText(Volatile.Read(ref topic))
-            .Where(static c => c is >= ' ' and <= '~').ToArray());
+            .Where(static c => c is >= ' ' and <= '~').Take(223).ToArray());
     public uint ParticipantLimit
     {
         get => (uint)Volatile.Read(ref participantLimit);

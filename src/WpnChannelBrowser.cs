@@ -120,6 +120,13 @@ public static class WpnChannelBrowser
         return ChatPacket.Frame(1001, login);
     }
 
+    /// <summary>Reads a BuildLogin payload back; null when the name is not a wire name or the two
+    /// values do not follow its NUL exactly.</summary>
+    internal static (string Name, ConnectionType Speed, ushort Port)? ReadLogin(ReadOnlySpan<byte> payload) =>
+        WpnDownload.ReadString(ref payload, out string name) && payload.Length == 4 && ChatUsername.IsWireName(name)
+            ? (name, (ConnectionType)BinaryPrimitives.ReadUInt16LittleEndian(payload), BinaryPrimitives.ReadUInt16LittleEndian(payload[2..]))
+            : null;
+
     /// <summary>
     /// The header is decrypted before its length is read, because the stream state must advance in
     /// wire order. A body can be at most 65535 bytes.

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 namespace WinMX.Core;
 
-internal sealed class WpnIncomingSecondaries
+internal sealed partial class WpnIncomingSecondaries
 {
     internal sealed record Peer(ushort Id, string Name, ushort Speed, ushort TransferPort);
     internal sealed record HostLibrary(string Name, ushort Speed, WpnShareEntry[] Files, WpnUpload Uploads, ushort SharedUploadPort = 0);

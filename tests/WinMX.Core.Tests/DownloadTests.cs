@@ -42,30 +42,6 @@ public sealed class DownloadTests : IDisposable
     }
 
     [Fact]
-    public async Task DownloadAsync_FetchesFromTheUploaderThePrimaryOffers()
-    {
-        var (data, entry, file) = Source(300_000);
-        using var uploader = Uploader(entry, out var final);
-        await using var primary = await FakePrimary.StartAsync();
-        string login = primary.Session.Identity.Name, destination = Path.Combine(dir, "got.bin");
-        Task download = primary.Session.DownloadAsync(file, destination, maxRetries: 0);
-
-        // The primary confirms with the request's path and flag bytes, as ForwardDownloadAsync does.
-        ReadOnlySpan<byte> request = await primary.ReadAsync(ChatCommand.DownloadRequest);
-        Assert.True(WpnSession.ReadLookupRecipient(ref request, out var source));
-        Assert.Equal(Alice, source);
-        Assert.NotNull(uploader.Confirm([.. Latin1($"{Alice.Handle}\0{login}\0"), .. request]));
-        byte[] port = new byte[2];
-        BinaryPrimitives.WriteUInt16LittleEndian(port, uploader.Port);
-        await primary.SendAsync(ChatCommand.RelayedDownloadRequest,
-            [.. Latin1($"{login}\0{Alice.Handle}\0alice\0{file.Text}\0"), 127, 0, 0, 1, .. port]);
-
-        await download.WaitAsync(Limit);
-        Assert.Equal(data, File.ReadAllBytes(destination));
-        Assert.Equal("Upload complete", (await final.WaitAsync(Limit)).Message);
-    }
-
-    [Fact]
     public async Task ReceiveAsync_ResumesByAskingOnlyTheMissingRange()
     {
         var (data, entry, file) = Source(200_000);

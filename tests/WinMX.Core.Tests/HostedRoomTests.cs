@@ -8,7 +8,7 @@ namespace WinMX.Core.Tests;
 public class HostedRoomTests
 {
     /// <summary>A room guest speaking through the project's cipher and join packet.</summary>
-    private sealed class Client : IDisposable
+    internal sealed class Client : IDisposable
     {
         private readonly TcpClient tcp = new();
         private readonly WinMxChatCipher cipher = new();

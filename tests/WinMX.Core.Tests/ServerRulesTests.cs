@@ -55,6 +55,8 @@ public class ServerRulesTests
             using var refused = new TcpClient();
             await refused.ConnectAsync(IPAddress.Loopback, listener.Endpoint.Port);
             Assert.Equal(-1, await ReadByteAsync(refused));
+            // The warning is raised just after the refused connection is closed.
+            for (int attempt = 0; attempt < 50 && Volatile.Read(ref warnings) == 0; attempt++) await Task.Delay(20);
             Assert.Equal(1, warnings);
             Assert.Equal(0, served);
 
