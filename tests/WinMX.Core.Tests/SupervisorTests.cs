@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Channels;
+using PeerCache;
 
 namespace WinMX.Core.Tests;
 
@@ -152,6 +153,22 @@ public sealed class SupervisorTests : IAsyncLifetime
 
         var rooms = await alice.FetchChannelsAsync(CancellationToken.None);
         Assert.Equal(node.Room!.AddressFor(IPAddress.Loopback), Assert.Single(rooms).Name);
+    }
+
+    [Fact]
+    public async Task TheCacheLeadsPastADeadPrimaryToTheNodesRoomAndAnUnreachableCacheIsAnIOException()
+    {
+        using var dead = new Socket(SocketType.Stream, ProtocolType.Tcp);
+        dead.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        int deadPort = ((IPEndPoint)dead.LocalEndPoint!).Port;
+        await using (var cache = new PeerCacheServer(IPAddress.Loopback, 0, [
+            new PrimaryPeer(new IPEndPoint(IPAddress.Loopback, deadPort), (ushort)deadPort, 1),
+            new PrimaryPeer(new IPEndPoint(IPAddress.Loopback, node.Port), (ushort)node.Port, 1)]))
+        {
+            var rooms = await WpnChannelBrowser.FetchViaCacheAsync("127.0.0.1", cache.Port, CancellationToken.None);
+            Assert.Equal(node.Room!.AddressFor(IPAddress.Loopback), Assert.Single(rooms).Name);
+        }
+        await Assert.ThrowsAsync<IOException>(() => PeerCacheClient.FetchAsync("127.0.0.1", deadPort, CancellationToken.None));
     }
 
     [Fact]
