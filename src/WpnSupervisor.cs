@@ -27,12 +27,13 @@ public sealed class WpnSupervisor : IAsyncDisposable
 
     /// <summary>
     /// Starts the node. With a room name it hosts that one room on its port; with a profile path
-    /// the room's topic, welcome and password are restored from that file and saved to it on each
-    /// change. hostFiles are the host's own shared files, which sessions find, browse and fetch.
+    /// the room's topic, welcome, limit and password are restored from that file and saved to it on
+    /// each change; with a ban file the room's bans are kept in it across restarts. hostFiles are
+    /// the host's own shared files, which sessions find, browse and fetch.
     /// </summary>
     public WpnSupervisor(IPAddress advertised, ushort port, string hostName, IReadOnlyList<SharedFile> hostFiles,
-        string? roomName = null, string? profilePath = null, ConnectionType speed = ConnectionType.Unknown,
-        int capacity = 200, Action<string>? diagnostic = null)
+        string? roomName = null, string? profilePath = null, string? banFile = null,
+        ConnectionType speed = ConnectionType.Unknown, int capacity = 200, Action<string>? diagnostic = null)
     {
         this.advertised = advertised;
         // TCP binds first: a port the system picks is then free of TCP listeners and connections,
@@ -49,7 +50,7 @@ public sealed class WpnSupervisor : IAsyncDisposable
         secondaries.LocalLibrary = new(hostName, (ushort)speed, [.. files], hostUploads, (ushort)Port);
         if (roomName is not null)
         {
-            var room = HostedRoom.OnSharedPort(roomName, hostName, (ushort)Port, diagnostic: diagnostic, allowRemote: true);
+            var room = HostedRoom.OnSharedPort(roomName, hostName, (ushort)Port, banFile, diagnostic, allowRemote: true);
             if (profilePath is not null) KeepProfile(room, profilePath, diagnostic);
             Room = room;
         }
@@ -63,16 +64,20 @@ public sealed class WpnSupervisor : IAsyncDisposable
     public WpnRecipient Identity { get; }
     public HostedRoom? Room { get; }
 
-    private sealed record RoomProfile(string Topic, string Welcome, byte[]? PasswordHash);
+    private sealed record RoomProfile(string Topic, string Welcome, uint ParticipantLimit, byte[]? PasswordHash);
 
     private void KeepProfile(HostedRoom room, string path, Action<string>? diagnostic)
     {
         if (File.Exists(path) && JsonSerializer.Deserialize<RoomProfile>(File.ReadAllText(path)) is { } saved)
+        {
             room.RestoreProfile(saved.Topic, saved.Welcome, saved.PasswordHash);
+            room.ParticipantLimit = saved.ParticipantLimit;
+        }
         room.ProfileChanged += () =>
         {
             var (topic, welcome, hash) = room.ReadProfile();
-            try { lock (profileGate) File.WriteAllText(path, JsonSerializer.Serialize(new RoomProfile(topic, welcome, hash))); }
+            var profile = new RoomProfile(topic, welcome, room.ParticipantLimit, hash);
+            try { lock (profileGate) File.WriteAllText(path, JsonSerializer.Serialize(profile)); }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException)
             { diagnostic?.Invoke($"The room profile could not be saved: {error.Message}"); }
         };

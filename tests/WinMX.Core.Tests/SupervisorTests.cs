@@ -17,13 +17,14 @@ public sealed class SupervisorTests : IAsyncLifetime
     private byte[] hostData = [], aliceData = [];
 
     private string ProfilePath => Path.Combine(dir, "room.json");
+    private string BanPath => Path.Combine(dir, "bans.txt");
 
     public async Task InitializeAsync()
     {
         hostData = Write("host", "Host Song.mp3", 50_000);
         aliceData = Write("alice", "Alice Tune.mp3", 70_000);
         node = new WpnSupervisor(IPAddress.Loopback, 0, "host", SharedLibrary.Scan([Path.Combine(dir, "host")]).Files,
-            "Lobby", ProfilePath);
+            "Lobby", ProfilePath, BanPath);
         alice = await ConnectAsync("alice");
         bob = await ConnectAsync("bob");
         await alice.PublishSharedFilesAsync(SharedLibrary.Scan([Path.Combine(dir, "alice")]).Files);
@@ -179,10 +180,19 @@ public sealed class SupervisorTests : IAsyncLifetime
         {
             await owner.SayAsync("/topic " + new string('x', 300));
             Assert.NotNull(await owner.WaitAsync(300, "xxx"));
+            await owner.SayAsync("/setlimit 12");
+            Assert.NotNull(await owner.WaitAsync(210, "Room capacity set to 12."));
+            using var guest = await HostedRoomTests.Client.JoinAsync(node.Room!, "carol", port: node.Port);
+            Assert.NotNull(await guest.WaitAsync(0x66));
+            await owner.SayAsync("/ban carol");
+            Assert.NotNull(await guest.WaitAsync(210, "You were banned."));
         }
-        // A node started again takes the topic from the saved profile.
+        // A node started again takes the topic and limit from the saved profile and the bans from its file.
         await node.StopAsync();
-        node = new WpnSupervisor(IPAddress.Loopback, 0, "host", [], "Lobby", ProfilePath);
+        node = new WpnSupervisor(IPAddress.Loopback, 0, "host", [], "Lobby", ProfilePath, BanPath);
+        Assert.Equal(12u, node.Room!.ParticipantLimit);
+        using (var banned = await HostedRoomTests.Client.JoinAsync(node.Room, "dave", port: node.Port))
+            Assert.NotNull(await banned.WaitAsync(210, "You were banned."));
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var nodeUdp = new IPEndPoint(IPAddress.Loopback, node.Port);
         async ValueTask<byte[]> Exchange(byte[] packet)
