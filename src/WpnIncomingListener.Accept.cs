@@ -22,7 +22,11 @@ internal sealed partial class WpnIncomingListener
         {
             while (true)
             {
-                var client = await listener.AcceptTcpClientAsync(token);
+                TcpClient client;
+                // A connection reset or aborted by its peer during accept fails only that accept.
+                try { client = await listener.AcceptTcpClientAsync(token); }
+                catch (SocketException error) when (
+                    error.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionAborted) { continue; }
                 var address = ((IPEndPoint)client.Client.RemoteEndPoint!).Address;
                 bool warn = false;
                 if (Volatile.Read(ref serving) >= MaximumConnections || !admission.TryEnter(address, out warn))

@@ -87,18 +87,26 @@ internal sealed partial class WpnIncomingListener : IAsyncDisposable
     public ValueTask DisposeAsync()
         => StopAsync(keepRoomSessions: false);
 
+    /// <summary>
+    /// A call after the first only ends the room sessions that the first kept: StopAsync with
+    /// keepRoomSessions, then DisposeAsync, closes them.
+    /// </summary>
     internal async ValueTask StopAsync(bool keepRoomSessions)
     {
-        if (!keepRoomSessions)
+        if (!keepRoomSessions && !roomLifetime.IsCancellationRequested)
             roomLifetime.Cancel();
+        if (lifetime.IsCancellationRequested)
+            return;
         lifetime.Cancel();
         listener.Stop();
-        // The accept loop is awaited before its token sources are disposed.
+        // The accept loop is awaited before its token sources are disposed; roomLifetime stays
+        // while it may still have kept sessions to cancel.
         try { await acceptLoop; }
         finally
         {
             lifetime.Dispose();
-            roomLifetime.Dispose();
+            if (!keepRoomSessions)
+                roomLifetime.Dispose();
         }
     }
 }

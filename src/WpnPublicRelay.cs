@@ -127,9 +127,9 @@ internal sealed class WpnPublicRelay : IDisposable {
         finally
         {
             // Clearing the reservation makes the accept loop refuse any later connection for this
-            // offer.
+            // offer, and cancelling it makes the loop drop one it read just before.
             lock (gate) pending = null;
-            if (accepted is null &&
+            if (accepted is null && !reservation.Connection.TrySetCanceled() &&
                 reservation.Connection.Task.IsCompletedSuccessfully)
                 reservation.Connection.Task.Result.Dispose();
         }
@@ -157,6 +157,10 @@ internal sealed class WpnPublicRelay : IDisposable {
             }
             catch (OperationCanceledException) { return; }
             catch (ObjectDisposedException) { return; }
+            // A connection reset or aborted by its peer before or during accept fails only that
+            // accept; any other socket error ends the loop.
+            catch (SocketException error) when (
+                error.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionAborted) { }
             catch (SocketException) { return; }
         }
     }

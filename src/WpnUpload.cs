@@ -134,7 +134,11 @@ internal sealed class WpnUpload : IDisposable
     {
         while (!lifetime.IsCancellationRequested)
         {
-            TcpClient client = await listener.AcceptTcpClientAsync(lifetime.Token);
+            TcpClient client;
+            // A connection reset or aborted by its peer during accept fails only that accept.
+            try { client = await listener.AcceptTcpClientAsync(lifetime.Token); }
+            catch (SocketException error) when (
+                error.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionAborted) { continue; }
             // HandleConnectionAsync releases the slot taken here; Wait(0) never blocks, so with
             // every slot taken the connection is closed at once.
             if (connections.Wait(0)) _ = HandleConnectionAsync(client);

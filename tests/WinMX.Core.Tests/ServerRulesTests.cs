@@ -39,7 +39,11 @@ public class ServerRulesTests
     {
         int served = 0, warnings = 0;
         var listener = new WpnIncomingListener(new IPEndPoint(IPAddress.Loopback, 0),
-            (_, _, _, _) => { Interlocked.Increment(ref served); return Task.CompletedTask; });
+            (service, _, _, token) =>
+            {
+                Interlocked.Increment(ref served);
+                return service == WpnIncomingHandshake.Service.HostedRoom ? Task.Delay(Timeout.Infinite, token) : Task.CompletedTask;
+            });
         listener.AdmissionLimited += () => Interlocked.Increment(ref warnings);
         var pending = new List<TcpClient>();
         try
@@ -66,6 +70,14 @@ public class ServerRulesTests
             for (int attempt = 0; attempt < 50 && Volatile.Read(ref served) == 0; attempt++) await Task.Delay(20);
             await admitted.ConnectAsync(IPAddress.Loopback, listener.Endpoint.Port);
             Assert.Equal(0x31, await ReadByteAsync(admitted));
+
+            // A room session outlives a stop that keeps room sessions, and DisposeAsync then ends it.
+            await admitted.GetStream().WriteAsync(WinMxChatCipher.CreateKeyBlock(87));
+            for (int attempt = 0; attempt < 50 && Volatile.Read(ref served) == 1; attempt++) await Task.Delay(20);
+            await listener.StopAsync(keepRoomSessions: true);
+            Assert.False(admitted.Client.Poll(200_000, SelectMode.SelectRead));
+            await listener.DisposeAsync();
+            Assert.Equal(-1, await ReadByteAsync(admitted));
         }
         finally
         {
