@@ -74,7 +74,7 @@ public sealed partial class WpnSession : IDisposable
             new WpnUpload(uploadPort, diagnostic, uploadStatus, uploadSlots, uploadPort != 0);
         async Task<WpnSession> Connect(PrimaryPeer peer, CancellationToken attemptToken)
         {
-            TcpClient client = new(System.Net.Sockets.AddressFamily.InterNetwork);
+            TcpClient client = new(AddressFamily.InterNetwork);
             try
             {
                 await client.ConnectAsync(peer.TcpEndpoint, attemptToken)
@@ -97,7 +97,7 @@ public sealed partial class WpnSession : IDisposable
                 // Only an IOException from the backup list falls through to the cache lookup.
                 // Cancellation and other errors propagate.
                 try { session = await TrySecondaryPeersAsync(reserves, Connect, status, token, diagnostic, unused => unused.Dispose()).ConfigureAwait(false); }
-                catch (System.IO.IOException) when (!token.IsCancellationRequested)
+                catch (IOException) when (!token.IsCancellationRequested)
                 { diagnostic?.Invoke("Backup Primaries unavailable. Looking up fresh candidates."); }
             }
             if (session is null)
