@@ -172,8 +172,7 @@ public sealed partial class WpnSession : IDisposable
             if (discard is not null && offset + 1 < candidates.Length)
             {
                 using var staggerCancellation = CancellationTokenSource.CreateLinkedTokenSource(batchCancellation.Token);
-                var stagger = Task.WhenAny((Task)active[0], Task.Delay(250, staggerCancellation.Token));
-                await stagger.ConfigureAwait(false); staggerCancellation.Cancel();
+                await Task.WhenAny(active[0], Task.Delay(250, staggerCancellation.Token)).ConfigureAwait(false); staggerCancellation.Cancel();
                 // The second candidate starts only if the first has not already connected within
                 // the 250 ms stagger. Result is read only after IsCompletedSuccessfully, so this
                 // never blocks.
@@ -659,9 +658,8 @@ public sealed partial class WpnSession : IDisposable
         WpnLookup file, string destination,
         CancellationToken token = default)
     {
-        bool completed = await WpnDownload.TryFinishSavedDownloadAsync(file, destination, token)
+        return await WpnDownload.TryFinishSavedDownloadAsync(file, destination, token)
             .ConfigureAwait(false);
-        return completed;
     }
 
     public static string? GetPartialDownloadPath(WpnLookup file, string destination) =>
