@@ -262,7 +262,7 @@ public sealed partial class WpnSession : IDisposable
                             Volatile.Write(ref current.LastResult, Stopwatch.GetTimestamp());
                         }
                         break;
-                    case 5110:
+                    case ChatCommand.PrivateMessageRequest:
                         PrivateMessageTrace?.Invoke($"Incoming message frame received ({payload.Length} bytes).");
                         if (DecodePrivateMessage(payload) is not { } incoming)
                         { PrivateMessageTrace?.Invoke("Message frame could not be decoded."); break; }
@@ -274,10 +274,10 @@ public sealed partial class WpnSession : IDisposable
                         await SendAsync(BuildAcknowledgement(incoming), token).ConfigureAwait(false);
                         PrivateMessageTrace?.Invoke("Message acknowledgement sent to the Primary.");
                         break;
-                    case 5101 when DecodeDelivery(payload) is { } delivery:
+                    case ChatCommand.PrivateMessageDelivery when DecodeDelivery(payload) is { } delivery:
                         DeliveryNotice?.Invoke(delivery.Recipient, delivery.Status);
                         break;
-                    case 1120:
+                    case ChatCommand.SerialAssignment:
                         // A reply is ignored unless a rename is pending and the payload is exactly
                         // a two-byte suffix.
                         if (pendingRename is not { } request || payload.Length != 2) break;
@@ -296,7 +296,7 @@ public sealed partial class WpnSession : IDisposable
                         IdentityChanged?.Invoke(request.ScreenName, Identity);
                         request.Confirmed.TrySetResult();
                         break;
-                    case 8120:
+                    case ChatCommand.TransferConfirmationRequest:
                         diagnosticLog?.Invoke("Upstream primary relayed an upload request.");
                         if (uploads?.Confirm(payload) is { } confirmation)
                         {
@@ -305,10 +305,10 @@ public sealed partial class WpnSession : IDisposable
                         }
                         else diagnosticLog?.Invoke("Upload request not confirmed. Upload listener, published file, or slot unavailable.");
                         break;
-                    case 8150:
+                    case ChatCommand.ReverseCallbackRequest:
                         uploads?.StartReverseUpload(payload, Identity.Name);
                         break;
-                    case 8130:
+                    case ChatCommand.RelayedDownloadRequest:
                         // Offers arriving when no download is waiting are dropped. A zero address
                         // is allowed because a reverse transfer has no dialable endpoint.
                         if (Volatile.Read(ref pendingDownload) is not { } reverseRequest) break;
@@ -327,7 +327,7 @@ public sealed partial class WpnSession : IDisposable
                         if (notice.Failure is { } failure) activeRequest.Offer.TrySetException(
                             new DownloadSourceRejectedException(failure));
                         break;
-                    case 6010:
+                    case ChatCommand.SearchReply:
                         // Undecodable replies are logged at most eight times per session.
                         if (WpnSearch.Decode(payload) is { } result)
                             SearchResult?.Invoke(result);
@@ -336,10 +336,10 @@ public sealed partial class WpnSession : IDisposable
                         break;
                     // The filter means lookup requests naming other users fall through the switch
                     // unanswered.
-                    case 5001 or 7001 when IsLookupForThisSession(payload):
+                    case ChatCommand.UserLookup or 7001 when IsLookupForThisSession(payload):
                         await ReplyToLookupAsync(type, token).ConfigureAwait(false);
                         break;
-                    case 5002 or 5003 or 7100 or 7110 or 7120 when
+                    case ChatCommand.WhoisReply or ChatCommand.UserLookupNotFound or 7100 or 7110 or ChatCommand.ShareCountFailure when
                             DecodeLookup(type, payload) is { } lookup:
                         LookupReply?.Invoke(lookup);
                         break;
@@ -542,7 +542,7 @@ public sealed partial class WpnSession : IDisposable
     {
         var owner = Identity;
         var shares = GetLookupShares();
-        if (type == 5001)
+        if (type == ChatCommand.UserLookup)
         {
             await SendAsync(WpnIncomingSecondaries.BuildWhoisReply(
                 owner, LookupSpeed, LookupOnlineSeconds, (uint)shares.Length), token).ConfigureAwait(false);
@@ -566,7 +566,7 @@ public sealed partial class WpnSession : IDisposable
         // A browse sends 7002 first, then 7001.
         if (browse)
             await SendAsync(BuildLookupRequest(7002, recipient), lifetime.Token).ConfigureAwait(false);
-        await SendAsync(BuildLookupRequest(browse ? (ushort)7001 : (ushort)5001, recipient),
+        await SendAsync(BuildLookupRequest(browse ? (ushort)7001 : ChatCommand.UserLookup, recipient),
             lifetime.Token).ConfigureAwait(false);
     }
 
@@ -587,7 +587,7 @@ public sealed partial class WpnSession : IDisposable
         if (!ReadLookupRecipient(ref fields, out WpnRecipient? recipient)) return null;
         switch (type)
         {
-            case 5002:
+            case ChatCommand.WhoisReply:
                 // Twelve fixed bytes plus at least the profile terminator. Speed is at byte 0,
                 // seconds online at 2, the file count at 6, and bytes 8 to 11 are skipped.
                 if (fields.Length < 13) return null;
@@ -606,7 +606,7 @@ public sealed partial class WpnSession : IDisposable
                 return new WpnLookup(recipient, type, path, BinaryPrimitives.ReadUInt32LittleEndian(fields[20..]),
                     Convert.ToHexString(fields[..20]));
         }
-        return type is 5003 or 7110 or 7120 ? new WpnLookup(recipient, type, "", 0, null) : null;
+        return type is ChatCommand.UserLookupNotFound or 7110 or ChatCommand.ShareCountFailure ? new WpnLookup(recipient, type, "", 0, null) : null;
     }
 
     public Task SendPrivateAsync(WpnRecipient recipient, string text)
