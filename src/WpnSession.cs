@@ -96,7 +96,7 @@ public sealed partial class WpnSession : IDisposable
                 status($"Trying {reserves.Count} backup Primaries…");
                 // Only an IOException from the backup list falls through to the cache lookup.
                 // Cancellation and other errors propagate.
-                try { session = await TrySecondaryPeersAsync(reserves, Connect, status, token, diagnostic, unused => unused.Dispose()).ConfigureAwait(false); }
+                try { session = await TryPrimaryPeersAsync(reserves, Connect, status, token, diagnostic, unused => unused.Dispose()).ConfigureAwait(false); }
                 catch (IOException) when (!token.IsCancellationRequested)
                 { diagnostic?.Invoke("Backup Primaries unavailable. Looking up fresh candidates."); }
             }
@@ -104,7 +104,7 @@ public sealed partial class WpnSession : IDisposable
             {
                 status("Finding primary peers through the cache…");
                 var peers = await PeerCacheClient.FetchAsync(cache, port, token).ConfigureAwait(false);
-                session = await TrySecondaryPeersAsync(
+                session = await TryPrimaryPeersAsync(
                     peers, Connect, status, token, diagnostic, unused => unused.Dispose()).ConfigureAwait(false);
                 // Reported only after one of these peers accepted, so callers receive a list known
                 // to contain a working primary.
@@ -131,7 +131,7 @@ public sealed partial class WpnSession : IDisposable
     /// <summary>Dial candidates ordered by free Secondary slots. When losing
     /// connections can be discarded, a second candidate starts 250 ms after the
     /// first unless the first has already succeeded.</summary>
-    internal static async Task<T> TrySecondaryPeersAsync<T>(
+    internal static async Task<T> TryPrimaryPeersAsync<T>(
         IReadOnlyList<PrimaryPeer> peers, Func<PrimaryPeer, CancellationToken, Task<T>> connect,
         Action<string> status, CancellationToken token,
         Action<string>? diagnostic = null, Action<T>? discard = null)
@@ -643,8 +643,8 @@ public sealed partial class WpnSession : IDisposable
     internal static byte[] BuildAcknowledgement(WpnPrivateMessage message)
     {
         // The handle is echoed exactly as received, not rebuilt from the parsed recipient.
-        byte[] suffix = Encoding.Latin1.GetBytes(message.WireHandle + "\0" + message.Sender.Name + "\0");
-        return ChatPacket.Frame(5199, [.. suffix, .. message.MessageId, .. "SENT\0"u8]);
+        byte[] senderFields = Encoding.Latin1.GetBytes(message.WireHandle + "\0" + message.Sender.Name + "\0");
+        return ChatPacket.Frame(5199, [.. senderFields, .. message.MessageId, .. "SENT\0"u8]);
     }
 
     private static (WpnRecipient Recipient, string Status)? DecodeDelivery(ReadOnlySpan<byte> fields)
