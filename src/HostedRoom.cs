@@ -143,7 +143,7 @@ public sealed partial class HostedRoom : IDisposable
     internal Action<string>? Diagnostic { get; set; }
 
     /// <summary>The full address WinMX expects from a browser selection.</summary>
-    public string AddressFor(IPAddress endpoint) => RoomAddress.ForEndpoint(name, new IPEndPoint(endpoint, Port));
+    public string AddressFor(IPAddress address) => RoomAddress.ForEndpoint(name, new IPEndPoint(address, Port));
 
     public void ListOnLan(Func<IPAddress> publicAddress, Func<bool> visible)
     {
