@@ -87,7 +87,7 @@ internal sealed class WpnUpload : IDisposable
         ReadOnlySpan<byte> remaining = request;
         if (!WpnDownload.ReadString(ref remaining, out string? property) || !WpnDownload.ReadString(ref remaining, out string? protocol) ||
             !WpnRecipient.TryParse(protocol, property, out var sender) || IsIgnored?.Invoke(protocol) == true ||
-            !WpnDownload.ReadString(ref remaining, out string? path) || remaining.Length != 3) return null;
+            !WpnDownload.ReadString(ref remaining, out string? path) || remaining.Length != WpnDownload.RequestFlagBytes) return null;
         byte[]? response = null;
         lock (gate)
         {
@@ -105,7 +105,7 @@ internal sealed class WpnUpload : IDisposable
                 offers.Add(key, new(sender, file, now.AddSeconds(30)));
             }
             // The reply echoes the request without its 3 trailing bytes, framed as packet 8040.
-            response = ChatPacket.Frame(8040, request[..^3]);
+            response = ChatPacket.Frame(8040, request[..^WpnDownload.RequestFlagBytes]);
         }
         return response;
     }
