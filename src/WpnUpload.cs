@@ -315,7 +315,7 @@ internal sealed class WpnUpload : IDisposable
         // Reported bytes are clamped to the file size; a cancel action is offered only while
         // active, and it tolerates running after the source is disposed.
         void Report(string message, bool active, bool complete = false) =>
-            status?.Invoke(new(id, expected.File.Name, expected.Peer.Name, expected.File.Size, Math.Min(sentBytes, (ulong)expected.File.Size),
+            status?.Invoke(new(id, expected.File.Name, expected.Peer.Name, expected.File.Size, Math.Min(sentBytes, expected.File.Size),
                 message, active, complete, active ? () => { try { cancel.Cancel(); } catch (ObjectDisposedException) { } } : null, expected.Peer));
         try
         {
