@@ -176,8 +176,7 @@ public sealed class WinMxChatCipher : IChatCipher
         for (var index = 0; index < data.Length; index++)
         {
             var ciphertext = data[index];
-            var byteIndex = c & 3;
-            var message = byteIndex switch
+            var message = (c & 3) switch
             {
                 0 => decrypt ? UndoZero[ciphertext ^ b] : (byte)(b ^ ModeZero[ciphertext]),
                 1 => decrypt ? UndoOneAndThree[ciphertext ^ b] : (byte)(b ^ ModeOneAndThree[ciphertext]),
