@@ -175,20 +175,20 @@ public sealed class WinMxChatCipher : IChatCipher
         var d = (byte)(key >> 24);
         for (var index = 0; index < data.Length; index++)
         {
-            var ciphertext = data[index];
-            var message = (c & 3) switch
+            var input = data[index];
+            var output = (c & 3) switch
             {
-                0 => decrypt ? UndoZero[ciphertext ^ b] : (byte)(b ^ ModeZero[ciphertext]),
-                1 => decrypt ? UndoOneAndThree[ciphertext ^ b] : (byte)(b ^ ModeOneAndThree[ciphertext]),
-                2 => decrypt ? (byte)(a ^ UndoTwo[ciphertext]) : ModeTwo[a ^ ciphertext],
-                _ => decrypt ? (byte)(d ^ UndoOneAndThree[ciphertext]) : ModeOneAndThree[d ^ ciphertext],
+                0 => decrypt ? UndoZero[input ^ b] : (byte)(b ^ ModeZero[input]),
+                1 => decrypt ? UndoOneAndThree[input ^ b] : (byte)(b ^ ModeOneAndThree[input]),
+                2 => decrypt ? (byte)(a ^ UndoTwo[input]) : ModeTwo[a ^ input],
+                _ => decrypt ? (byte)(d ^ UndoOneAndThree[input]) : ModeOneAndThree[d ^ input],
             };
-            data[index] = message;
+            data[index] = output;
             a += b;
             b = (byte)((b ^ d) + 1);
             // Both directions index Advance by the encrypted byte, the wire byte, which keeps the
             // two ends' state equal.
-            c += Advance[decrypt ? ciphertext : message];
+            c += Advance[decrypt ? input : output];
             d = (byte)((d ^ c) + 1);
             c++;
         }
