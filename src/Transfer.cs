@@ -152,11 +152,11 @@ public sealed class WinMxChatCipher : IChatCipher
     internal static int ReadBlockId(ReadOnlySpan<byte> block)
     {
         if (block.Length != 16) return -1;
-        var p = block.ToArray();
-        for (var step = 104; step >= 0; step--) Shuffle(p, step, true);
-        var id = (byte)(p[9] - IdMask(p));
-        return p[4] != CheckFirst(p)
-            || p[11] != (byte)(CheckLast(p) + (id >> 7)) ? -1 : id;
+        var unshuffled = block.ToArray();
+        for (var step = 104; step >= 0; step--) Shuffle(unshuffled, step, true);
+        var id = (byte)(unshuffled[9] - IdMask(unshuffled));
+        return unshuffled[4] != CheckFirst(unshuffled)
+            || unshuffled[11] != (byte)(CheckLast(unshuffled) + (id >> 7)) ? -1 : id;
     }
 
     public void Encrypt(byte[] data) => Transform(data, ref send, false);
@@ -201,9 +201,9 @@ public sealed class WinMxChatCipher : IChatCipher
         var previous = step == 0 ? (byte)87 : block[(step - 1) & 0x0f];
         block[index] = (byte)(step % 5 == 0 ? block[index] ^ previous : block[index] + (undo ? -previous : previous));
     }
-    private static byte CheckFirst(byte[] p) => (byte)(p[15] ^ p[13] ^ p[5] ^ p[2]);
-    private static byte CheckLast(byte[] p) => (byte)(p[12] ^ p[10] ^ p[7] ^ p[6] ^ p[3] ^ p[0]);
-    private static byte IdMask(byte[] p) => (byte)(p[14] ^ p[8] ^ p[1]);
+    private static byte CheckFirst(byte[] block) => (byte)(block[15] ^ block[13] ^ block[5] ^ block[2]);
+    private static byte CheckLast(byte[] block) => (byte)(block[12] ^ block[10] ^ block[7] ^ block[6] ^ block[3] ^ block[0]);
+    private static byte IdMask(byte[] block) => (byte)(block[14] ^ block[8] ^ block[1]);
     /// <summary>
     /// a becomes the lowest byte.
     /// </summary>
