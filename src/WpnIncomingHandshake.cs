@@ -29,11 +29,11 @@ internal static class WpnIncomingHandshake
             await stream.ReadExactlyAsync(block.AsMemory(0, 3), deadline.Token);
             // Text commands consume only three or four bytes and leave the rest of the request for
             // the handler, which gets an empty block.
-            if (((ReadOnlySpan<byte>)block.AsSpan(0, 3)).SequenceEqual("GET"u8))
+            if (block.AsSpan(0, 3).SequenceEqual("GET"u8))
             {
                 transfer = Service.DirectUpload;
             }
-            else if (((ReadOnlySpan<byte>)block.AsSpan(0, 3)).SequenceEqual("SEN"u8))
+            else if (block.AsSpan(0, 3).SequenceEqual("SEN"u8))
             {
                 await stream.ReadExactlyAsync(block.AsMemory(3, 1), deadline.Token);
                 if (block[3] != (byte)'D')
