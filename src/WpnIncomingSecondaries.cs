@@ -210,7 +210,7 @@ internal sealed partial class WpnIncomingSecondaries
         // The 12 random bytes travel raw in the frame, while their 24-character hex form keys the
         // table, so the receiver's acknowledgement can be matched.
         var id = System.Security.Cryptography.RandomNumberGenerator.GetBytes(12);
-        var transfer = Convert.ToHexString(id);
+        var key = Convert.ToHexString(id);
         bool added;
         lock (pendingMessages)
         {
@@ -218,7 +218,7 @@ internal sealed partial class WpnIncomingSecondaries
             foreach (var expired in pendingMessages.Where(entry => entry.Value.ExpiresAt <= now).ToArray())
                 pendingMessages.Remove(expired.Key);
             added = pendingMessages.Count < 256 && pendingMessages.TryAdd(
-                transfer, new(sender, receiver, target, now + 15000));
+                key, new(sender, receiver, target, now + 15000));
         }
         if (!added)
         {
@@ -229,7 +229,7 @@ internal sealed partial class WpnIncomingSecondaries
         if (!await TrySendAsync(receiver, ChatPacket.Frame(
             ChatCommand.PrivateMessageRequest, [.. id, .. forwarded])))
         {
-            lock (pendingMessages) pendingMessages.Remove(transfer);
+            lock (pendingMessages) pendingMessages.Remove(key);
             await sender.Send(BuildDelivery(target, "User not reachable"));
         }
     }
