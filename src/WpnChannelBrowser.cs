@@ -89,7 +89,7 @@ public static class WpnChannelBrowser
         await SendAsync(stream, cipher, login, token);
         var (serialType, serialized) = await ReadFrameAsync(stream, cipher, token);
         // Only a type 0x460 reply with a 2-byte body carrying the serial is accepted.
-        if (serialType != 0x460 || serialized.Length != 2)
+        if (serialType != ChatCommand.SerialAssignment || serialized.Length != 2)
             throw new InvalidDataException("The primary did not accept the secondary login.");
 
         var serial = BinaryPrimitives.ReadUInt16LittleEndian(serialized);
