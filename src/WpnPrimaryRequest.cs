@@ -73,8 +73,7 @@ internal sealed record WpnPrimaryRequest(
         token.ThrowIfCancellationRequested();
         yield return opening;
         while (!token.IsCancellationRequested) {
-            WpnPrimaryRequest request = await ReadAsync(stream, cipher, token);
-            yield return request;
+            yield return await ReadAsync(stream, cipher, token);
         }
     }
 }
