@@ -21,11 +21,11 @@ public sealed class WpnIgnoredUsers
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Take(Maximum);
         // A new set is always published. The published set is never mutated.
-        System.Threading.Volatile.Write(
+        Volatile.Write(
             ref names,
             new HashSet<string>(normalized, StringComparer.OrdinalIgnoreCase));
     }
 
     public bool Contains(string? name)
-        => System.Threading.Volatile.Read(in names).Contains(Normalize(name));
+        => Volatile.Read(in names).Contains(Normalize(name));
 }
