@@ -75,8 +75,7 @@ public static class PeerCacheClient
                 var value = record[position];
                 // Positions 0, 1, 3, 7, 9 and 10 are undone by subtraction, wrapping mod 256; the
                 // other positions are undone by XOR.
-                var subtract = SubtractedAt(position);
-                decoded[position] = (byte)(subtract ? value - key[position] : value ^ key[position]);
+                decoded[position] = (byte)(SubtractedAt(position) ? value - key[position] : value ^ key[position]);
                 // The next record's key byte comes from this record's encoded byte, not the
                 // decoded one. This line must therefore follow the decode and run for every
                 // record, skipped ones included. The table needs 256 × 12 entries; for example,
@@ -128,8 +127,7 @@ public static class PeerCacheClient
             var record = records.Slice(index * RecordSize, RecordSize);
             for (var position = 0; position < RecordSize; position++)
             {
-                var subtract = SubtractedAt(position);
-                record[position] = (byte)(subtract ? plain[position] + key[position] : plain[position] ^ key[position]);
+                record[position] = (byte)(SubtractedAt(position) ? plain[position] + key[position] : plain[position] ^ key[position]);
                 key[position] = Substitution[record[position] * RecordSize + position];
             }
         }
